@@ -33,5 +33,5 @@ else if (args is ["service", var command, .. var pipe])
         using (await client.AcquireUpdateLeaseAsync()) Console.WriteLine("Lease de atualizacao obtido.");
         Console.WriteLine("Lease liberado.");
     }
-    catch (IOException e) { Console.WriteLine(e.Message); }
+    catch (Exception e) when (e is IOException or TimeoutException) { Console.WriteLine(e.Message); }
 }
